@@ -55,8 +55,8 @@ namespace dorbenor.anonimizacja
         private void InitializeComponents()
         {
             ResourceName = "AnonimizacjaViewInfo";
-            CreateView += this.OnCreateView;
-            InitContext += this.OnInitContext;
+            CreateView += OnCreateView;
+            InitContext += OnInitContext;
             NewRows = new[] { new NewRowAttribute(typeof(ServiceObfuscateDef)) };
         }
 

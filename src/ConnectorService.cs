@@ -77,7 +77,7 @@ namespace dorbenor.anonimizacja
                     if (row.ItemArray.Length > 0)
                     {
                         // FieldsCode holds one value per line; a field's Lp is its line index.
-                        string[] doAnonimizacji = row.ItemArray[0].ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+                        string[] doAnonimizacji = row.ItemArray[0].ToString().Split(new[] { "\r\n" }, StringSplitOptions.None);
                         // A field is used only if listed by name and its Lp falls inside the
                         // lines, e.g. Lp 5 needs at least 6 lines.
                         List<RuntimeFieldDefinition> listOfDefinicjeWypelnione = fields
