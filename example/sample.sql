@@ -1,4 +1,4 @@
--- A few rows of each table of stubs/schema.sql. FieldsCode holds one value per line, lines end in CRLF.
+-- A few rows of each table of stubs/schema.sql. FieldsCode holds one value per line, with CRLF between lines.
 INSERT INTO Operators VALUES (1, 'hash-administratora', 1), (2, 'hash-ksiegowej', 0);
 INSERT INTO SystemInfos VALUES (7, 'KLUCZ-1234'), (10, '00000001'), (801, 'Błąd w naliczaniu płac');
 INSERT INTO ChangeInfos VALUES (1, 'Kontrahenci: zmiana adresu'), (2, 'Pracownicy: nowy pracownik'), (3, 'Towary: zmiana ceny');

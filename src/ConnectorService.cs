@@ -102,7 +102,8 @@ namespace dorbenor.anonimizacja
                         }
                         StringBuilder stringBuilder2 = new StringBuilder();
                         // Every line, empty ones included, is followed by CRLF, so line positions
-                        // and Lp indices keep matching.
+                        // and Lp indices keep matching; the last CRLF is dropped below, so the text
+                        // ends as it did.
                         foreach (var kom in doAnonimizacji)
                         {
                             if (string.IsNullOrEmpty(kom))
@@ -115,6 +116,7 @@ namespace dorbenor.anonimizacja
                             }
 
                         }
+                        stringBuilder2.Length -= 2;
                         List<object> paramsObj2 = new List<object>();
 
                         paramsObj2.Add(stringBuilder2.ToString());

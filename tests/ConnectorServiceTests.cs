@@ -28,7 +28,7 @@ namespace dorbenor.anonimizacja.Tests
             service.TupleAnonimizujWork(1, fields, new DbTupleDefinition { ID = 1, Symbol = "APP9" });
 
             // Nazwisko is not given and Stanowisko is not listed for APP9; Telefon lies past the last line.
-            Assert.Equal(new[] { "zanonimizowano\r\nKowalski\r\nzanonimizowano\r\n85010112345\r\nKierownik\r\n" },
+            Assert.Equal(new[] { "zanonimizowano\r\nKowalski\r\nzanonimizowano\r\n85010112345\r\nKierownik" },
                 db.Read("select FieldsCode from Tuples where ID = 1"));
             Assert.Equal(new[] { "zanonimizowano", "zanonimizowano", "Kierownik" },
                 db.Read("select Data from RuntimeIndexedFields where Parent = 1 order by FieldDef"));

@@ -67,8 +67,8 @@ namespace dorbenor.anonimizacja.Tests
             Assert.Equal(new object[] { 0, 50, 0, -1 }, progress);
             Assert.Equal(new[]
             {
-                "zanonimizowano\r\nzanonimizowano\r\nzanonimizowano\r\n85010112345\r\nKierownik\r\n",
-                "zanonimizowano\r\nzanonimizowano\r\nzanonimizowano\r\n90020254321\r\nKsięgowa\r\n",
+                "zanonimizowano\r\nzanonimizowano\r\nzanonimizowano\r\n85010112345\r\nKierownik",
+                "zanonimizowano\r\nzanonimizowano\r\nzanonimizowano\r\n90020254321\r\nKsięgowa",
                 "Imie\r\nZostaje"
             }, db.Read("select FieldsCode from Tuples order by ID"));
             Assert.Equal(new[] { "zanonimizowano", "zanonimizowano", "Kierownik", "zanonimizowano", "zanonimizowano", "Imie" },
