@@ -26,8 +26,7 @@ namespace dorbenor.anonimizacja
         {
             // Throws if the operator extension is not BusinessModule.OperatorExRow; unlike
             // AnonimizacjaViewInfo.IsVisible there is no catch here.
-            var login = Context.Login;
-            return ((BusinessModule.OperatorExRow)login.Operator.Extension).AllowDataObfuscation;
+            return ((BusinessModule.OperatorExRow)Context.Login.Operator.Extension).AllowDataObfuscation;
         }
 
 
@@ -37,8 +36,7 @@ namespace dorbenor.anonimizacja
                 Icon = ActionIcon.Pipe, Priority = 20)]
         public void ObfuscateForAnalyze()
         {
-            var cx = Context;
-            using (Session slave = cx.Login.CreateSession(false, false))
+            using (Session slave = Context.Login.CreateSession(false, false))
             {
                 // Both transactions must commit for the raw SQL writes made through the session's
                 // connection to stay.

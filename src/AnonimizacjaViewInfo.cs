@@ -37,8 +37,7 @@ namespace dorbenor.anonimizacja
         {
             try
             {
-                Login login = context.Login;
-                return ((BusinessModule.OperatorExRow)login.Operator.Extension).AllowDataObfuscation;
+                return ((BusinessModule.OperatorExRow)context.Login.Operator.Extension).AllowDataObfuscation;
             }
             catch
             {

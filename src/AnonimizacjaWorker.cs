@@ -20,8 +20,7 @@ namespace dorbenor.anonimizacja
 
         public bool IsVisibleObfuscateForAnalyze()
         {
-            var login = Context.Login;
-            return ((BusinessModule.OperatorExRow)login.Operator.Extension).AllowDataObfuscation;
+            return ((BusinessModule.OperatorExRow)Context.Login.Operator.Extension).AllowDataObfuscation;
         }
 
 

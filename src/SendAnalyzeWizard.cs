@@ -27,12 +27,9 @@ namespace dorbenor.anonimizacja
 
         public object OnCommitting(Context cx)
         {
-            var sendanalyzeWizard= new SendToAnalyzeWizard(cx);
-            {
-                sendanalyzeWizard.ReasonMessage = ReasonMessage;
-            }
+            var sendToAnalyzeWizard = new SendToAnalyzeWizard(cx) { ReasonMessage = ReasonMessage };
             // The built-in preparation runs before the extra steps below.
-            sendanalyzeWizard.OnCommitting(cx);
+            sendToAnalyzeWizard.OnCommitting(cx);
 
             // Change history is cleared only when the user ticks the option; password and licence
             // are always reset.
