@@ -46,11 +46,11 @@ namespace dorbenor.anonimizacja
                     {
                         using (ITransaction transaction2 = session.Logout(true))
                         {
-                            foreach (DbTupleDefinition tup in CoreModule.GetInstance(Context).TuplesDefs.Cast<DbTupleDefinition>().ToList())
+                            foreach (DbTupleDefinition tup in CoreModule.GetInstance(Context).TuplesDefs.ToList())
                             {
                                 // IDs are copied into a list first so the progress percentage has
                                 // a fixed denominator.
-                                List<int> czasyTupliIds = ((CoreModule.DbTupleTable)CoreModule.GetInstance(Context).Tuples).WgDefinicja[tup].Select(x => x.ID).ToList();
+                                List<int> czasyTupliIds = CoreModule.GetInstance(Context).Tuples.WgDefinicja[tup].Select(x => x.ID).ToList();
                                 List<RuntimeFieldDefinition> fields = BusinessModule.GetInstance(Context).RuntimeFieldDefs.WgDefinition[tup].ToList();
 
                                 int i = 0;
