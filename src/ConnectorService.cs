@@ -89,7 +89,7 @@ namespace dorbenor.anonimizacja
                         {
                             // Only Text and List values are replaced inside FieldsCode; other
                             // types keep their line.
-                            if ((RuntimeFieldType.Text == fds.FieldType || RuntimeFieldType.List == fds.FieldType))
+                            if (RuntimeFieldType.Text == fds.FieldType || RuntimeFieldType.List == fds.FieldType)
                             {
                                 doAnonimizacji[fds.Lp] = "zanonimizowano";
                             }
@@ -97,7 +97,7 @@ namespace dorbenor.anonimizacja
                             // The indexed copy is overwritten for every selected field, whatever
                             // its type.
                             List<object> paramsObj = new List<object>(){"zanonimizowano", tuple, fds.ID};
-                            string commandText1 = $"update RuntimeIndexedFields set DataKey = @0, Data = @0 where ParentType = 'Tuples' and Parent = @1 and FieldDef = @2";
+                            string commandText1 = "update RuntimeIndexedFields set DataKey = @0, Data = @0 where ParentType = 'Tuples' and Parent = @1 and FieldDef = @2";
                             cn.ExecuteCommand(ExecuteMode.ExecuteNonQuery, commandText1, paramsObj);
                         }
                         StringBuilder stringBuilder2 = new StringBuilder();
@@ -122,7 +122,7 @@ namespace dorbenor.anonimizacja
                         paramsObj2.Add(stringBuilder2.ToString());
                         paramsObj2.Add(tuple);
 
-                        string commandText2 = $"update Tuples set FieldsCode = @0 where ID = @1";
+                        string commandText2 = "update Tuples set FieldsCode = @0 where ID = @1";
                         cn.ExecuteCommand(ExecuteMode.ExecuteNonQuery, commandText2,
                             paramsObj2);
                     }

@@ -54,7 +54,7 @@ namespace dorbenor.anonimizacja
         object IWizardExtender.Next(string stepName, Context cx)
         {
             // A reason is required before leaving the first step.
-            if ((stepName == "InitializationStep" && ReasonMessage.IsNullOrEmpty()))
+            if (stepName == "InitializationStep" && ReasonMessage.IsNullOrEmpty())
             {
                 throw new BusException(CoreTools.Translate("Powód nie może być pusty"));
             }
