@@ -35,7 +35,7 @@ namespace dorbenor.anonimizacja
             // are always reset.
             if (UsuwajZmianyZapisów)
             {
-                DeleteCahngeInfo();
+                DeleteChangeInfos();
             }
             DeletePasswordAndLicence();
             return null;
@@ -80,7 +80,7 @@ namespace dorbenor.anonimizacja
             }
         }
 
-        private void DeleteCahngeInfo()
+        private void DeleteChangeInfos()
         {
             using (Session slave = Session.Login.CreateSession(false, false))
             {
