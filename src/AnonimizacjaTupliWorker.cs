@@ -46,22 +46,22 @@ namespace dorbenor.anonimizacja
                     {
                         using (ITransaction transaction2 = session.Logout(true))
                         {
-                            foreach (DbTupleDefinition tup in CoreModule.GetInstance(Context).TuplesDefs.ToList())
+                            foreach (DbTupleDefinition definition in CoreModule.GetInstance(Context).TuplesDefs.ToList())
                             {
                                 // IDs are copied into a list first so the progress percentage has
                                 // a fixed denominator.
-                                List<int> czasyTupliIds = CoreModule.GetInstance(Context).Tuples.WgDefinicja[tup].Select(x => x.ID).ToList();
-                                List<RuntimeFieldDefinition> fields = BusinessModule.GetInstance(Context).RuntimeFieldDefs.WgDefinition[tup].ToList();
+                                List<int> tupleIds = CoreModule.GetInstance(Context).Tuples.WgDefinicja[definition].Select(x => x.ID).ToList();
+                                List<RuntimeFieldDefinition> fields = BusinessModule.GetInstance(Context).RuntimeFieldDefs.WgDefinition[definition].ToList();
 
                                 int i = 0;
-                                foreach (int tuple in czasyTupliIds)
+                                foreach (int tuple in tupleIds)
                                 {
                                     // A fresh ConnectorService per tuple; its errors are
                                     // swallowed, so one bad tuple does not stop the run.
-                                    new ConnectorService(session).TupleAnonimizujWork(tuple, fields, tup);
+                                    new ConnectorService(session).TupleAnonimizujWork(tuple, fields, definition);
                                     // Percentage before the increment, so 4 tuples report 0, 25,
                                     // 50 and 75, never 100.
-                                    Trace.Write((100*i)/czasyTupliIds.Count, "Progress");
+                                    Trace.Write((100*i)/tupleIds.Count, "Progress");
                                     i++;
                                 }
                             }
