@@ -100,26 +100,26 @@ namespace dorbenor.anonimizacja
                             string commandText1 = "update RuntimeIndexedFields set DataKey = @0, Data = @0 where ParentType = 'Tuples' and Parent = @1 and FieldDef = @2";
                             cn.ExecuteCommand(ExecuteMode.ExecuteNonQuery, commandText1, paramsObj);
                         }
-                        StringBuilder stringBuilder2 = new StringBuilder();
+                        StringBuilder fieldsCode = new StringBuilder();
                         // Every line, empty ones included, is followed by CRLF, so line positions
                         // and Lp indices keep matching; the last CRLF is dropped below, so the text
                         // ends as it did.
-                        foreach (var kom in doAnonimizacji)
+                        foreach (var line in doAnonimizacji)
                         {
-                            if (string.IsNullOrEmpty(kom))
+                            if (string.IsNullOrEmpty(line))
                             {
-                                stringBuilder2.Append("\r\n");
+                                fieldsCode.Append("\r\n");
                             }
                             else
                             {
-                                stringBuilder2.Append(kom + "\r\n");
+                                fieldsCode.Append(line + "\r\n");
                             }
 
                         }
-                        stringBuilder2.Length -= 2;
+                        fieldsCode.Length -= 2;
                         List<object> paramsObj2 = new List<object>();
 
-                        paramsObj2.Add(stringBuilder2.ToString());
+                        paramsObj2.Add(fieldsCode.ToString());
                         paramsObj2.Add(tuple);
 
                         string commandText2 = "update Tuples set FieldsCode = @0 where ID = @1";
